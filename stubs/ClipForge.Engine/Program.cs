@@ -1,0 +1,331 @@
+// ClipForge engine stand-in. The real engine renders video, transcribes speech and talks to Buffer and to
+// the licence service; none of that can be had here. This program answers the same local HTTP API from
+// its own bookkeeping: clips are cut from the source video's length, nothing is rendered, transcribed or
+// sent anywhere, and every licence request is refused. It listens on 127.0.0.1 only.
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using ClipForge.Engine;
+using Microsoft.AspNetCore.Http.Features;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.ClearProviders();
+builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
+builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = long.MaxValue);
+builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
+var port = builder.Configuration["port"] ?? throw new ArgumentException("--port is required");
+var token = builder.Configuration["token"] ?? throw new ArgumentException("--token is required");
+var mode = builder.Configuration["mode"] == "cpu" ? "cpu" : "cuda";
+var home = Path.GetFullPath(builder.Configuration["home"] ?? throw new ArgumentException("--home is required"));
+Console.WriteLine($"ClipForge engine stand-in · {mode} mode · state in {home}");
+Directory.CreateDirectory(home);
+var stateFile = Path.Combine(home, "engine-state.json");
+var state = EngineState.Load(stateFile);
+if (state.DataDir == "") state.DataDir = Path.Combine(home, "Media");
+if (state.OutputFolder == "") state.OutputFolder = Path.Combine(home, "Exports");
+Directory.CreateDirectory(state.DataDir);
+Directory.CreateDirectory(state.OutputFolder);
+var gate = new object();
+var previews = new HashSet<string>();
+
+var app = builder.Build();
+app.Use(async (context, next) =>
+{
+    var path = context.Request.Path.Value ?? "";
+    var parts = path.Split('/');
+    var openPreview = HttpMethods.IsGet(context.Request.Method) && parts is ["", "api", "clips", var url, "preview"] && previews.Contains(url);
+    if (path.StartsWith("/api/") && !openPreview && context.Request.Headers.Authorization != $"Bearer {token}")
+    {
+        context.Response.StatusCode = 401;
+        await context.Response.WriteAsJsonAsync(new { detail = "This request does not carry the engine's token." });
+        return;
+    }
+    await next();
+});
+
+static IResult Fail(int status, string detail) => Results.Json(new { detail }, statusCode: status);
+static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6));
+static object Answer(Project p) => new { p.Id, p.Title, p.Status, p.SourceType, p.Date, p.Transcript, p.Clips };
+void Save() => state.Save(stateFile);
+Project? Find(string pid) => state.Projects.FirstOrDefault(p => p.Id == pid);
+object General() => new
+{
+    output_folder = state.OutputFolder,
+    data_dir = state.DataDir,
+    storage_free_bytes = new DriveInfo(state.DataDir).AvailableFreeSpace
+};
+IResult Queue(string title, string sourceType, string? media, JsonObject output)
+{
+    var project = new Project
+    {
+        Id = NewId(), Title = title, SourceType = sourceType, Media = media, Output = output,
+        Date = DateTime.Now.ToString("yyyy-MM-dd HH:mm")
+    };
+    lock (gate)
+    {
+        state.Projects.Insert(0, project);
+        state.Jobs.Insert(0, new Job { Id = NewId(), ProjectId = project.Id, Title = title });
+        Save();
+    }
+    return Results.Json(Answer(project));
+}
+
+app.MapGet("/api/health", () => new
+{
+    transcription = new
+    {
+        device = mode,
+        compute_type = (mode == "cuda" ? "float16" : "int8") + " requested · engine stand-in: nothing is transcribed"
+    },
+    video_encoding = new
+    {
+        encoder = "Engine stand-in: clips play the source video, nothing is encoded",
+        policy = mode == "cuda" ? "GPU encoding requested" : "CPU encoding requested"
+    }
+});
+
+app.MapGet("/api/settings/license", () => new
+{
+    can_process = false,
+    state = "unlicensed",
+    plan = "none",
+    message = "No licence can be had here: the licence service stand-in refuses every request."
+});
+app.MapPost("/api/settings/license/{action}", (string action, JsonObject body) =>
+{
+    if (action is not ("activate" or "trial" or "offline-response" or "devices" or "deactivate" or "reset"))
+        return Fail(404, "No such licence action.");
+    var field = action == "offline-response" ? "response" : "key";
+    if (string.IsNullOrWhiteSpace(body[field]?.ToString()))
+        return Fail(400, action == "offline-response" ? "The offline licence response is empty." : "Enter a licence key.");
+    return Fail(403, "The licence service refused this request: licences cannot be checked on this machine.");
+});
+
+app.MapGet("/api/settings/general", () => { lock (gate) return Results.Json(General()); });
+app.MapPut("/api/settings/general", (JsonObject body) =>
+{
+    var folder = body["data_dir"]?.ToString();
+    if (string.IsNullOrWhiteSpace(folder)) return Fail(400, "Choose a data folder.");
+    try { folder = Directory.CreateDirectory(Path.GetFullPath(folder)).FullName; }
+    catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+    {
+        return Fail(400, $"The data folder cannot be used: {error.Message}");
+    }
+    lock (gate)
+    {
+        state.DataDir = folder;
+        Save();
+        return Results.Json(General());
+    }
+});
+app.MapPut("/api/output", (JsonObject body) =>
+{
+    var folder = body["path"]?.ToString();
+    if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return Fail(400, "The output folder does not exist.");
+    lock (gate)
+    {
+        state.OutputFolder = Path.GetFullPath(folder);
+        Save();
+        return Results.Json(General());
+    }
+});
+
+app.MapPost("/api/projects", async (HttpRequest request) =>
+{
+    var form = await request.ReadFormAsync();
+    if (form.Files["file"] is not { } file || JsonNode.Parse(form["output"].ToString()) is not JsonObject output)
+        return Fail(400, "Send the video as the part file and its options as the part output.");
+    string media;
+    lock (gate) media = Path.Combine(state.DataDir, NewId() + Path.GetExtension(file.FileName));
+    await using (var target = File.Create(media)) await file.CopyToAsync(target);
+    return Queue(Path.GetFileName(file.FileName), "upload", media, output);
+});
+app.MapPost("/api/projects/youtube", (JsonObject body) =>
+{
+    var link = body["url"]?.ToString() ?? "";
+    if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https") ||
+        !(uri.Host is "youtube.com" or "youtu.be" || uri.Host.EndsWith(".youtube.com")))
+        return Fail(400, "Paste a youtube.com or youtu.be link.");
+    return Queue(link, "youtube", null, body["output"] as JsonObject ?? []);
+});
+app.MapGet("/api/projects", () => { lock (gate) return Results.Json(state.Projects.Select(Answer)); });
+app.MapGet("/api/projects/{pid}", (string pid) =>
+{
+    lock (gate) return Find(pid) is { } project ? Results.Json(Answer(project)) : Fail(404, "No such project.");
+});
+app.MapDelete("/api/projects/{pid}", (string pid) =>
+{
+    lock (gate)
+    {
+        if (Find(pid) is not { } project) return Fail(404, "No such project.");
+        if (project.Media is not null) File.Delete(project.Media);
+        state.Projects.Remove(project);
+        state.Jobs.RemoveAll(job => job.ProjectId == pid);
+        Save();
+        return Results.NoContent();
+    }
+});
+
+app.MapGet("/api/jobs", () => { lock (gate) return Results.Json(state.Jobs); });
+app.MapPost("/api/jobs/{id}/{action}", (string id, string action) =>
+{
+    lock (gate)
+    {
+        if (state.Jobs.FirstOrDefault(job => job.Id == id) is not { } job) return Fail(404, "No such job.");
+        if (action == "cancel" && job.Status is "queued" or "running") job.Status = "cancel_requested";
+        else if (action == "retry" && job.Status is "failed" or "cancelled")
+        {
+            job.Status = Find(job.ProjectId)!.Status = "queued";
+            job.Error = "";
+            job.Telemetry = new();
+        }
+        else if (action is "cancel" or "retry") return Fail(409, $"A {job.Status} job cannot be {(action == "cancel" ? "cancelled" : "retried")}.");
+        else return Fail(404, "No such job action.");
+        Save();
+        return Results.Json(job);
+    }
+});
+
+_ = Task.Run(async () =>
+{
+    while (true)
+    {
+        await Task.Delay(250);
+        lock (gate)
+        {
+            if (Step()) Save();
+        }
+    }
+});
+
+app.Urls.Add($"http://127.0.0.1:{port}");
+await app.StartAsync();
+Console.WriteLine($"Listening on 127.0.0.1:{port}");
+await app.WaitForShutdownAsync();
+
+// Moves the jobs on by one tick: a cancel takes effect, the running job advances, the next queued job starts.
+bool Step()
+{
+    var changed = false;
+    foreach (var job in state.Jobs.Where(job => job.Status == "cancel_requested"))
+    {
+        job.Status = Find(job.ProjectId)!.Status = "cancelled";
+        job.Telemetry.Action = "Cancelled";
+        changed = true;
+    }
+    var running = state.Jobs.FirstOrDefault(job => job.Status == "running")
+        ?? state.Jobs.LastOrDefault(job => job.Status == "queued");
+    if (running is null) return changed;
+    var project = Find(running.ProjectId)!;
+    running.Status = project.Status = "running";
+    running.Telemetry.Metrics.Percent += 10;
+    running.Telemetry.Action = "Finding clips";
+    if (running.Telemetry.Metrics.Percent < 100) return true;
+    try
+    {
+        if (project.Media is null) throw new InvalidOperationException("Downloading from YouTube is not available in the engine stand-in.");
+        project.Length = MovieLength(project.Media)
+            ?? throw new InvalidOperationException("The video has no MP4/MOV movie header (mvhd box), so its length is unknown.");
+        project.Clips = Ranges(project.Output, project.Length).Select((range, index) => Fingerprinted(project, new Clip
+        {
+            Id = NewId(), Title = $"Clip {index + 1}", Start = range.Start, End = range.End,
+            CaptionStyle = project.Output["caption_style"]?.ToString() ?? "karaoke", OutputSettings = project.Output.DeepClone().AsObject()
+        })).ToList();
+        running.Status = project.Status = "completed";
+        running.Telemetry.Action = $"{project.Clips.Count} clips ready";
+        running.Telemetry.TranscriptionResult = new(mode, "none · engine stand-in");
+        running.Telemetry.EncodingResult = new(mode == "cuda" ? "gpu" : "cpu", "none · source video kept");
+    }
+    catch (Exception error) when (error is InvalidOperationException or IOException)
+    {
+        running.Status = project.Status = "failed";
+        running.Error = error.Message;
+        running.Telemetry.Action = "Failed";
+    }
+    return true;
+}
+
+static Clip Fingerprinted(Project project, Clip clip)
+{
+    clip.Url = $"{project.Id}-{clip.Id}";
+    var content = JsonSerializer.Serialize(new
+    {
+        project.Id, project.Media, clip.Url, clip.Title, clip.Start, clip.End, clip.CaptionStyle, clip.FocusX,
+        clip.Hook, clip.Description, clip.Caption, clip.Hashtags, clip.OutputSettings
+    });
+    clip.ContentFingerprint = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(content)));
+    return clip;
+}
+
+// The clip ranges that the output settings ask for over a video of the given length, in seconds.
+static IEnumerable<(double Start, double End)> Ranges(JsonObject output, double length)
+{
+    double Number(JsonNode? node, double fallback) => node?.GetValue<double>() ?? fallback;
+    var ranges = new List<(double, double)>();
+    switch (output["mode"]?.ToString())
+    {
+        case "full_video":
+            var step = Number(output["target_clip_duration_seconds"], 60);
+            if (step < 1) throw new InvalidOperationException("Clips must be at least one second long.");
+            for (var start = 0.0; start < length; start += step) ranges.Add((start, Math.Min(start + step, length)));
+            break;
+        case "custom":
+            foreach (var range in output["custom_ranges"]?.AsArray() ?? [])
+            {
+                double start = Number(range?["start"], 0), end = Number(range?["end"], 0);
+                if (end > length)
+                    throw new InvalidOperationException($"Custom clip {ranges.Count + 1} ends at {end:0.#} s, past the end of the {length:0.#} s video.");
+                ranges.Add((start, end));
+            }
+            break;
+        default:
+            var count = (int)Number(output["highlight_count"], 3);
+            var duration = Number(output["duration_seconds"], 30);
+            for (var index = 0; index < count; index++)
+            {
+                var start = length * index / count;
+                ranges.Add((start, Math.Min(start + duration, length)));
+            }
+            break;
+    }
+    return ranges;
+}
+
+// The video's length from the MP4/MOV movie header box (moov/mvhd), or null when it has none.
+static double? MovieLength(string path)
+{
+    using var stream = File.OpenRead(path);
+    if (Box(stream, stream.Length, "moov") is not { } moovEnd || Box(stream, moovEnd, "mvhd") is null) return null;
+    Span<byte> header = stackalloc byte[32];
+    stream.ReadExactly(header[..4]);
+    var wide = header[0] == 1;
+    stream.ReadExactly(header[..(wide ? 28 : 16)]);
+    var timescale = BinaryPrimitives.ReadUInt32BigEndian(header[(wide ? 16 : 8)..]);
+    double duration = wide ? BinaryPrimitives.ReadUInt64BigEndian(header[20..]) : BinaryPrimitives.ReadUInt32BigEndian(header[12..]);
+    return timescale == 0 ? null : duration / timescale;
+}
+
+// Walks the boxes from the stream's position up to end; on the named box, leaves the stream at its payload
+// and returns where the box ends.
+static long? Box(Stream stream, long end, string type)
+{
+    Span<byte> header = stackalloc byte[16];
+    while (stream.Position + 8 <= end)
+    {
+        var start = stream.Position;
+        stream.ReadExactly(header[..8]);
+        long size = BinaryPrimitives.ReadUInt32BigEndian(header);
+        if (size == 1)
+        {
+            stream.ReadExactly(header[8..]);
+            size = (long)BinaryPrimitives.ReadUInt64BigEndian(header[8..]);
+        }
+        else if (size == 0) size = end - start;
+        if (size < 8 || start + size > end) return null;
+        if (Encoding.ASCII.GetString(header[4..8]) == type) return start + size;
+        stream.Position = start + size;
+    }
+    return null;
+}
