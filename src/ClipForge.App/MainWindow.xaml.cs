@@ -150,6 +150,12 @@ public sealed partial class MainWindow : Window
         ShowMessage("Transcript saved.");
     }
 
+    private void ShowPreview(JsonNode project)
+    {
+        PreviewTitle.Text = $"Previewing: {Text(project, "title")}";
+        PreviewCard.Visibility = Visibility.Visible;
+    }
+
     private async Task EditClipAsync(string pid, string cid)
     {
         var project = await engine.JsonAsync(HttpMethod.Get, $"/api/projects/{pid}");
@@ -269,7 +275,7 @@ public sealed partial class MainWindow : Window
         ShowMessage("Clip sent to your channels: " + string.Join(", ", results) + ".");
     }
 
-    private async Task ReviewApprovalAsync(string pid, JsonNode? approval)
+    private async Task ReviewFlaggedHighlightsAsync(string pid, JsonNode? approval)
     {
         if (approval?["status"]?.ToString() != "needs_review") return;
         var flagged = approval["risk_flags"]?.AsArray().OfType<JsonValue>()
@@ -401,7 +407,7 @@ public sealed partial class MainWindow : Window
             BufferKey.Password = "";
             if (key.Length < 16) throw new InvalidOperationException("Enter a Buffer key of at least 16 characters.");
             await engine.JsonAsync(HttpMethod.Put, "/api/settings/buffer", new { key });
-            bufferSnapshot = ""; await LoadBufferAsync(); ShowMessage("Buffer connection verified and encrypted locally.");
+            bufferSnapshot = ""; await RefreshBufferSetup(); ShowMessage("Buffer connection verified and encrypted locally.");
         }
         catch (Exception caught) { ShowError(caught.Message); }
     }
@@ -411,7 +417,7 @@ public sealed partial class MainWindow : Window
         try
         {
             await engine.JsonAsync(HttpMethod.Post, "/api/settings/buffer/test", new { }); bufferSnapshot = "";
-            await LoadBufferAsync(); ShowMessage("Buffer connection verified.");
+            await RefreshBufferSetup(); ShowMessage("Buffer connection verified.");
         }
         catch (Exception caught) { ShowError(caught.Message); }
     }
@@ -422,7 +428,7 @@ public sealed partial class MainWindow : Window
         {
             if (!await ConfirmAsync("Disconnect Buffer?", "Delete the encrypted Buffer key from this computer?", "Disconnect")) return;
             await engine.SendAsync(HttpMethod.Delete, "/api/settings/buffer");
-            bufferSnapshot = ""; await LoadBufferAsync(); ShowMessage("Buffer disconnected.");
+            bufferSnapshot = ""; await RefreshBufferSetup(); ShowMessage("Buffer disconnected.");
         }
         catch (Exception caught) { ShowError(caught.Message); }
     }
@@ -434,7 +440,7 @@ public sealed partial class MainWindow : Window
             var accounts = channelChoices.ToDictionary(pair => pair.Key,
                 pair => (pair.Value.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "");
             await engine.JsonAsync(HttpMethod.Put, "/api/settings/buffer/channels", accounts);
-            bufferSnapshot = ""; await LoadBufferAsync(); ShowMessage("Publishing channels saved.");
+            bufferSnapshot = ""; await RefreshBufferSetup(); ShowMessage("Publishing channels saved.");
         }
         catch (Exception caught) { ShowError(caught.Message); }
     }

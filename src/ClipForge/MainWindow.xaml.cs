@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
             EncoderStatus.Text = $"{Text(health["video_encoding"], "encoder")}\n{Text(health["video_encoding"], "policy")}";
             OutputFolder.Text = Text(general, "output_folder");
             StorageStatus.Text = $"{(general["storage_free_bytes"]?.GetValue<long>() / 1073741824L)} GB free";
-            if (SettingsPage.Visibility == Visibility.Visible) await LoadBufferAsync();
+            if (SettingsPage.Visibility == Visibility.Visible) await RefreshBufferSetup();
             var newProjects = projects.ToJsonString();
             var newJobs = jobs.ToJsonString();
             if (newProjects != projectSnapshot || newJobs != jobSnapshot)
@@ -237,18 +237,8 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(Label(Text(project, "title"), 22));
             panel.Children.Add(Label($"{Text(project, "status").ToUpperInvariant()} · {Text(project, "source_type")} · {Text(project, "date")}", 12, true));
             var management = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-            management.Children.Add(ActionButton("Edit transcript", async () =>
-            {
-                var state = await engine.GetAsync($"/api/projects/{pid}/transcript");
-                TranscriptBox.Text = JsonSerializer.Serialize(state["segments"]!.Deserialize<TranscriptSegment[]>(JsonOptions.Options), JsonOptions.Options);
-                TranscriptDialog.Tag = pid;
-                await TranscriptDialog.ShowAsync();
-            }));
-            management.Children.Add(ActionButton("Delete project", async () =>
-            {
-                await engine.JsonAsync(HttpMethod.Post, $"/api/projects/{pid}/delete", new { });
-                await RefreshAsync();
-            }));
+            management.Children.Add(ActionButton("Edit transcript", () => EditTranscript(pid)));
+            management.Children.Add(ActionButton("Delete project", () => DeleteProjectAsync(pid)));
             panel.Children.Add(management);
             var relevantJob = jobs.FirstOrDefault(job => Text(job, "project_id") == pid);
             if (relevantJob is not null)
@@ -260,7 +250,7 @@ public sealed partial class MainWindow : Window
                     panel.Children.Add(ActionButton("Retry project", async () =>
                     {
                         await engine.JsonAsync(HttpMethod.Post, $"/api/jobs/{Text(relevantJob, "id")}/retry", new { });
-                        NavigationView.SelectedItem = NavigationView.MenuItems[0];
+                        Navigation.SelectedItem = Navigation.MenuItems[0];
                         await RefreshAsync();
                     }));
                 }
@@ -290,29 +280,11 @@ public sealed partial class MainWindow : Window
                 clipPanel.Children.Add(media);
                 var cid = Text(clip, "id");
                 var metadata = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-                metadata.Children.Add(ActionButton("Edit clip", async () =>
-                {
-                    EditForm.Tag = cid;
-                    EditForm.Value = (await engine.GetAsync($"/api/clips/{cid}"))["metadata"]?.AsObject() ?? [];
-                    await EditDialog.ShowAsync();
-                }));
+                metadata.Children.Add(ActionButton("Edit clip", () => EditClip(pid, cid)));
                 metadata.Children.Add(ActionButton("Send to Buffer",
-                    () => engine.JsonAsync(HttpMethod.Post, $"/api/clips/{cid}/submit", new { })));
-                metadata.Children.Add(ActionButton("Submission history", async () =>
-                {
-                    SubmissionList.Children.Clear();
-                    foreach (var item in (await engine.GetAsync($"/api/clips/{cid}/submissions"))["submissions"]!.AsArray())
-                    {
-                        var text = $"{Text(item, "status")} · {Text(item, "created_at")}\n{Text(item, "buffer_update_id")}\n{Text(item, "platform_url")}{Text(item, "last_error")}";
-                        SubmissionList.Children.Add(Label(text, 12, true));
-                    }
-                    await SubmissionsDialog.ShowAsync();
-                }));
-                metadata.Children.Add(ActionButton("Delete clip", async () =>
-                {
-                    await engine.JsonAsync(HttpMethod.Post, $"/api/clips/{cid}/delete", new { });
-                    await RefreshAsync();
-                }));
+                    () => ApproveAsync(Text(clip, "content_fingerprint"), pid)));
+                metadata.Children.Add(ActionButton("Submission history", () => ViewSubmissionsAsync(pid, cid)));
+                metadata.Children.Add(ActionButton("Delete clip", () => DeleteClipAsync(pid, cid)));
                 clipPanel.Children.Add(metadata);
                 panel.Children.Add(clipPanel);
             }
@@ -336,7 +308,7 @@ public sealed partial class MainWindow : Window
         picker.FileTypeFilter.Add(".mkv");
         var file = await picker.PickSingleFileAsync();
         if (file is null) return;
-        MediaPath.Text = file.Path;
+        mediaPath = file.Path;
     }
     private void ExportPresetChanged(object sender, SelectionChangedEventArgs e)
     {

@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
         var platform = review["platforms"]?.AsArray().FirstOrDefault()?.ToString() ?? "unknown";
         var live = review["live"]?.GetValue<bool>() ?? false;
         var summary = $"{(live ? "LIVE SUBMISSION" : "DRY RUN · nothing will be sent externally")}\n\nChannel: {review["channel_labels"]?[platform]?.ToString() ?? review["channels"]?[platform]?.ToString() ?? "Unavailable"}\nSchedule: {Text(review, "schedule_mode")}{(review["schedule_at"] is null ? "" : " · " + Text(review, "schedule_at"))}\n\nCaption and hashtags:\n{Text(review, "caption")}{(platform == "youtube_shorts" ? "\n\nYouTube title: " + Text(review, "title") + "\nPrivacy: " + Text(review, "privacy") + "\nMade for kids: " + Text(review, "made_for_kids") + "\nNotify subscribers: " + Text(review, "notify_subscribers") : "")}\n\nApproval expires: {Text(approval, "expires_at")}\nThe channel, text, scheduling, and media are frozen for this approval.";
-        var dialog = Dialog("Review submission", new ScrollViewer { Content = Label(summary, 14, warning: false), Width = 560, MaxHeight = 520 },
+        var dialog = Dialog("Review submission", new ScrollViewer { Content = Label(summary, 14, muted: false), Width = 560, MaxHeight = 520 },
             live ? "Confirm Buffer submission" : "Confirm dry run");
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         var result = await engine.JsonAsync(HttpMethod.Post, $"/api/projects/{pid}/publish", new
@@ -54,12 +54,12 @@ public sealed partial class MainWindow : Window
         foreach (var item in receipts)
         {
             var status = Text(item, "status");
-            body.Children.Add(Label($"Receipt {Text(item, "id")} · {status} · attempts {Text(item, "attempts")}\n{Text(item, "updated_at")}", 13, warning: false));
+            body.Children.Add(Label($"Receipt {Text(item, "id")} · {status} · attempts {Text(item, "attempts")}\n{Text(item, "updated_at")}", 13, muted: false));
             if (status is "unknown" or "submitting")
-                body.Children.Add(Label("Outcome uncertain. Check Buffer before any new submission.", 12, warning: true));
+                body.Children.Add(Label("Outcome uncertain. Check Buffer before any new submission.", 12, muted: true));
             if (status == "failed") picker.Items.Add(new ComboBoxItem { Content = Text(item, "id"), Tag = Text(item, "id") });
         }
-        if (receipts.Count == 0) body.Children.Add(Label("No submission receipts for this clip.", 14, warning: true));
+        if (receipts.Count == 0) body.Children.Add(Label("No submission receipts for this clip.", 14, muted: true));
         if (picker.Items.Count > 0) { picker.SelectedIndex = 0; body.Children.Add(picker); }
         var dialog = Dialog("Submission history", new ScrollViewer { Content = body, MaxHeight = 500 }, "Review safe retry");
         dialog.IsPrimaryButtonEnabled = picker.Items.Count > 0;
