@@ -1,4 +1,5 @@
-// Engine stand-in: the bookkeeping the real ClipForge engine keeps (projects, jobs, settings), saved as
+// Engine stand-in: the bookkeeping the real ClipForge engine keeps (projects, jobs, settings, Buffer
+// connection, approvals and publication receipts), saved as
 // engine-state.json under --home. Nothing here renders, transcribes or reaches outside this machine.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -13,6 +14,9 @@ sealed class EngineState
     public string DataDir { get; set; } = "";
     public List<Project> Projects { get; set; } = [];
     public List<Job> Jobs { get; set; } = [];
+    public BufferSettings Buffer { get; set; } = new();
+    public List<Approval> Approvals { get; set; } = [];
+    public List<Publication> Publications { get; set; } = [];
 
     public static EngineState Load(string file) =>
         File.Exists(file) ? JsonSerializer.Deserialize<EngineState>(File.ReadAllText(file), Json)! : new();
@@ -86,3 +90,38 @@ sealed class Metrics
 }
 
 sealed record Result(string Requested, string Actual);
+
+sealed class BufferSettings
+{
+    public bool Configured { get; set; }
+    public string Last4 { get; set; } = "";
+    public string VerifiedAt { get; set; } = "";
+    public Dictionary<string, string> ChannelMapping { get; set; } = new() { ["youtube_shorts"] = "", ["tiktok_business"] = "", ["instagram"] = "" };
+}
+
+// What a person approved for one clip: the frozen review, the clip's fingerprint at that time and, for a
+// retry, the failed publication it retries.
+sealed class Approval
+{
+    public string Id { get; set; } = "";
+    public string Nonce { get; set; } = "";
+    public string ProjectId { get; set; } = "";
+    public string ClipId { get; set; } = "";
+    public string Fingerprint { get; set; } = "";
+    public JsonObject Review { get; set; } = [];
+    public DateTimeOffset ExpiresAt { get; set; }
+    public string? PublicationId { get; set; }
+}
+
+sealed class Publication
+{
+    public string Id { get; set; } = "";
+    public string ProjectId { get; set; } = "";
+    public string ClipId { get; set; } = "";
+    public string Status { get; set; } = "";
+    public int Attempts { get; set; }
+    public string UpdatedAt { get; set; } = "";
+    public string Error { get; set; } = "";
+    public string Fingerprint { get; set; } = "";
+    public JsonObject Review { get; set; } = [];
+}

@@ -3,12 +3,15 @@
 // its own bookkeeping: clips are cut from the source video's length, nothing is rendered, transcribed or
 // sent anywhere, and every licence request is refused. It listens on 127.0.0.1 only.
 using System.Buffers.Binary;
+using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ClipForge.Engine;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.StaticFiles;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
@@ -27,6 +30,8 @@ if (state.DataDir == "") state.DataDir = Path.Combine(home, "Media");
 if (state.OutputFolder == "") state.OutputFolder = Path.Combine(home, "Exports");
 Directory.CreateDirectory(state.DataDir);
 Directory.CreateDirectory(state.OutputFolder);
+var account = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "buffer-account.json")))!;
+var services = new Dictionary<string, string> { ["youtube_shorts"] = "youtube", ["tiktok_business"] = "tiktok", ["instagram"] = "instagram" };
 var gate = new object();
 var previews = new HashSet<string>();
 
@@ -50,6 +55,8 @@ static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes
 static object Answer(Project p) => new { p.Id, p.Title, p.Status, p.SourceType, p.Date, p.Transcript, p.Clips };
 void Save() => state.Save(stateFile);
 Project? Find(string pid) => state.Projects.FirstOrDefault(p => p.Id == pid);
+(Project?, Clip?) ClipAt(string url) =>
+    state.Projects.SelectMany(p => p.Clips.Select(c => ((Project?)p, (Clip?)c))).FirstOrDefault(pair => pair.Item2!.Url == url);
 object General() => new
 {
     output_folder = state.OutputFolder,
@@ -163,6 +170,8 @@ app.MapDelete("/api/projects/{pid}", (string pid) =>
         if (project.Media is not null) File.Delete(project.Media);
         state.Projects.Remove(project);
         state.Jobs.RemoveAll(job => job.ProjectId == pid);
+        state.Approvals.RemoveAll(approval => approval.ProjectId == pid);
+        state.Publications.RemoveAll(publication => publication.ProjectId == pid);
         Save();
         return Results.NoContent();
     }
@@ -187,6 +196,271 @@ app.MapPost("/api/jobs/{id}/{action}", (string id, string action) =>
         return Results.Json(job);
     }
 });
+
+app.MapPut("/api/projects/{pid}/transcript", (string pid, JsonObject body) =>
+{
+    var words = new List<TimedWord>();
+    foreach (var item in body["words"] as JsonArray ?? [])
+    {
+        if (Number(item?["start"]) is not { } start || Number(item?["end"]) is not { } end || end <= start ||
+            start < (words.Count == 0 ? 0 : words[^1].End))
+            return Fail(400, "Each word needs a start before its end, and the words must be in time order.");
+        words.Add(new(start, end, item?["word"]?.ToString() ?? ""));
+    }
+    if (words.Count == 0) return Fail(400, "A transcript needs at least one word.");
+    lock (gate)
+    {
+        if (Find(pid) is not { } project) return Fail(404, "No such project.");
+        project.Transcript.Words = words;
+        Save();
+        return Results.Json(Answer(project));
+    }
+});
+app.MapPut("/api/projects/{pid}/clips/{cid}", (string pid, string cid, JsonObject body) =>
+{
+    lock (gate)
+    {
+        if (Find(pid) is not { } project || project.Clips.FirstOrDefault(c => c.Id == cid) is not { } clip) return Fail(404, "No such clip.");
+        var limit = clip.OutputSettings["mode"]?.ToString() == "full_video" ? 3600 : 180;
+        var title = body["title"]?.ToString().Trim() ?? "";
+        if (title == "" || Number(body["start"]) is not { } start || Number(body["end"]) is not { } end ||
+            start < 0 || end <= start || end > project.Length || end - start > limit)
+            return Fail(400, $"A clip needs a title, and a start and end within the {project.Length:0.#} s video, at most {limit} s apart.");
+        (clip.Title, clip.Start, clip.End) = (title, start, end);
+        clip.CaptionStyle = body["captionStyle"]?.ToString() ?? clip.CaptionStyle;
+        clip.FocusX = Number(body["focusX"]) ?? clip.FocusX;
+        clip.Hook = body["hook"]?.ToString() ?? "";
+        clip.Description = body["description"]?.ToString() ?? "";
+        clip.Caption = body["caption"]?.ToString() ?? "";
+        clip.Hashtags = body["hashtags"]?.AsArray().Select(tag => tag?.ToString() ?? "").ToList() ?? [];
+        Fingerprinted(project, clip);
+        Save();
+        return Results.Json(clip);
+    }
+});
+app.MapDelete("/api/projects/{pid}/clips/{cid}", (string pid, string cid) =>
+{
+    lock (gate)
+    {
+        if (Find(pid) is not { } project || project.Clips.RemoveAll(c => c.Id == cid) == 0) return Fail(404, "No such clip.");
+        Save();
+        return Results.NoContent();
+    }
+});
+
+app.MapPost("/api/clips/{url}/preview", (string url) =>
+{
+    lock (gate)
+    {
+        if (ClipAt(url) is not ({ }, { })) return Fail(404, "No such clip.");
+        previews.Add(url);
+        return Results.Json(new { url });
+    }
+});
+app.MapGet("/api/clips/{url}/preview", (string url) =>
+{
+    lock (gate)
+    {
+        if (ClipAt(url) is not ({ Media: { } media }, { })) return Fail(404, "No such clip.");
+        return Results.File(media, new FileExtensionContentTypeProvider().TryGetContentType(media, out var type) ? type : "video/mp4",
+            enableRangeProcessing: true);
+    }
+});
+app.MapPost("/api/clips/{url}/export", (string url) =>
+{
+    lock (gate)
+    {
+        if (ClipAt(url) is not ({ Media: { } media } project, { } clip)) return Fail(404, "No such clip.");
+        var name = string.Concat($"{project.Title} - {clip.Title}.mp4".Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        var path = Path.Combine(state.OutputFolder, name);
+        File.Copy(media, path, true);
+        return Results.Json(new { path });
+    }
+});
+
+app.MapGet("/api/settings/buffer", () => { lock (gate) return Results.Json(BufferAnswer()); });
+app.MapPut("/api/settings/buffer", (JsonObject body) =>
+{
+    var key = body["key"]?.ToString() ?? "";
+    if (key.Length < 16) return Fail(400, "A Buffer key has at least 16 characters.");
+    lock (gate)
+    {
+        state.Buffer.Configured = true;
+        state.Buffer.Last4 = key[^4..];
+        return Verified();
+    }
+});
+app.MapPost("/api/settings/buffer/test", () =>
+{
+    lock (gate) return state.Buffer.Configured ? Verified() : Fail(400, "No Buffer key is stored.");
+});
+app.MapDelete("/api/settings/buffer", () =>
+{
+    lock (gate)
+    {
+        state.Buffer = new();
+        Save();
+        return Results.NoContent();
+    }
+});
+app.MapPut("/api/settings/buffer/channels", (JsonObject body) =>
+{
+    lock (gate)
+    {
+        foreach (var (platform, service) in services)
+        {
+            var id = body[platform]?.ToString() ?? "";
+            if (id != "" && Channels().All(channel => channel["id"]?.ToString() != id || channel["service"]?.ToString() != service))
+                return Fail(400, $"{id} is not a {service} channel of the Buffer account.");
+            state.Buffer.ChannelMapping[platform] = id;
+        }
+        Save();
+        return Results.Json(BufferAnswer());
+    }
+});
+
+app.MapGet("/api/projects/{pid}/publications", (string pid) =>
+{
+    lock (gate)
+        return Find(pid) is null ? Fail(404, "No such project.") : Results.Json(state.Publications.Where(p => p.ProjectId == pid)
+            .Select(p => new { p.Id, p.ClipId, p.Status, p.Attempts, p.UpdatedAt, p.Error }));
+});
+app.MapPost("/api/projects/{pid}/approvals", (string pid, JsonObject body) =>
+{
+    lock (gate)
+    {
+        if (Find(pid) is not { } project) return Fail(404, "No such project.");
+        if (!state.Buffer.Configured) return Fail(400, "Connect Buffer in Settings first.");
+        var fingerprint = body["fingerprint"]?.ToString();
+        if (project.Clips.FirstOrDefault(c => c.ContentFingerprint == fingerprint) is not { } clip)
+            return Fail(400, "This clip has changed or is gone; compose the submission again.");
+        var platforms = body["channels"]?.AsArray().Select(platform => platform?.ToString() ?? "").ToList() ?? [];
+        if (platforms.Count == 0) return Fail(400, "Choose a channel.");
+        JsonObject labels = [], ids = [];
+        foreach (var platform in platforms)
+        {
+            var id = body["channel_ids"]?[platform]?.ToString();
+            if (!services.TryGetValue(platform, out var service) || Connected(id) is not { } channel || channel["service"]?.ToString() != service)
+                return Fail(400, $"The channel for {platform} is not a connected {service ?? platform} channel of the Buffer account.");
+            labels[platform] = $"{channel.Parent?.Parent?["name"]} · {channel["name"]} · {service}";
+            ids[platform] = id;
+        }
+        var hashtags = string.Join(" ", body["hashtags"]?.AsArray().Select(tag => tag?.ToString().TrimStart('#') ?? "")
+            .Where(tag => tag != "").Select(tag => "#" + tag) ?? []);
+        var caption = string.Join("\n\n", new[] { body["caption"]?.ToString() ?? "", hashtags }.Where(part => part != ""));
+        if (caption.Length > 2200) return Fail(400, $"The caption and hashtags take {caption.Length} characters; at most 2,200 fit.");
+        var schedule = body["schedule_mode"]?.ToString() ?? "immediate";
+        if (schedule is not ("immediate" or "queue" or "custom")) return Fail(400, "Choose how to schedule the post.");
+        string? at = null;
+        if (schedule == "custom")
+        {
+            if (!DateTimeOffset.TryParse(body["scheduled_at"]?.ToString(), CultureInfo.InvariantCulture, out var time) || time <= DateTimeOffset.UtcNow)
+                return Fail(400, "Choose a custom time that is still ahead.");
+            at = time.ToUniversalTime().ToString("O");
+        }
+        return Approve(pid, clip.Id, clip.ContentFingerprint, new JsonObject
+        {
+            ["platforms"] = new JsonArray([.. platforms.Select(platform => JsonValue.Create(platform))]),
+            ["live"] = false,
+            ["channel_labels"] = labels,
+            ["channels"] = ids,
+            ["schedule_mode"] = schedule,
+            ["schedule_at"] = at,
+            ["caption"] = caption,
+            ["title"] = body["youtube_title"]?.ToString(),
+            ["privacy"] = body["youtube_privacy"]?.ToString(),
+            ["made_for_kids"] = body["youtube_made_for_kids"]?.GetValue<bool>(),
+            ["notify_subscribers"] = body["youtube_notify_subscribers"]?.GetValue<bool>()
+        }, null);
+    }
+});
+app.MapPost("/api/projects/{pid}/publish", (string pid, JsonObject body) =>
+{
+    lock (gate)
+    {
+        var approval = state.Approvals.FirstOrDefault(a => a.Id == body["approval_id"]?.ToString() && a.ProjectId == pid);
+        if (approval is null || approval.ExpiresAt < DateTimeOffset.UtcNow || approval.Nonce != body["approval_nonce"]?.ToString())
+            return Fail(409, "This approval is unknown, already used, expired or does not match. Review the submission again.");
+        state.Approvals.Remove(approval);
+        var publication = state.Publications.FirstOrDefault(p => p.Id == approval.PublicationId);
+        if (publication is null)
+        {
+            publication = new Publication { Id = NewId(), ProjectId = pid, ClipId = approval.ClipId, Fingerprint = approval.Fingerprint, Review = approval.Review };
+            state.Publications.Add(publication);
+        }
+        var error = Find(pid)!.Clips.All(c => c.ContentFingerprint != approval.Fingerprint)
+            ? "The clip changed after it was approved; nothing was published."
+            : approval.Review["channels"]!.AsObject().Any(pair => Connected(pair.Value?.ToString()) is null)
+                ? "The approved channel is no longer connected in Buffer; nothing was published." : "";
+        publication.Status = error == "" ? "dry_run" : "failed";
+        publication.Error = error;
+        publication.Attempts++;
+        publication.UpdatedAt = DateTimeOffset.UtcNow.ToString("O");
+        Save();
+        return error == "" ? Results.Json(new { status = "dry_run", publication_id = publication.Id }) : Fail(409, error);
+    }
+});
+app.MapPost("/api/projects/{pid}/publications/{id}/retry-approval", (string pid, string id) =>
+{
+    lock (gate)
+    {
+        if (state.Publications.FirstOrDefault(p => p.Id == id && p.ProjectId == pid) is not { } publication) return Fail(404, "No such publication.");
+        if (publication.Status != "failed") return Fail(409, "Only a failed publication can be approved again.");
+        return Approve(pid, publication.ClipId, publication.Fingerprint, publication.Review, publication.Id);
+    }
+});
+
+app.MapGet("/api/settings/diagnostics", () =>
+{
+    lock (gate)
+        return Results.Text(JsonSerializer.Serialize(new
+        {
+            engine = "ClipForge engine stand-in",
+            version = typeof(EngineState).Assembly.GetName().Version?.ToString(),
+            runtime = Environment.Version.ToString(),
+            os = RuntimeInformation.OSDescription,
+            mode,
+            projects = state.Projects.Count,
+            clips = state.Projects.Sum(p => p.Clips.Count),
+            jobs = state.Jobs.Count,
+            publications = state.Publications.Count,
+            buffer_configured = state.Buffer.Configured,
+            storage_free_bytes = new DriveInfo(state.DataDir).AvailableFreeSpace
+        }, new JsonSerializerOptions { WriteIndented = true }), "application/json");
+});
+
+// The Buffer account's channels; none while no key is stored.
+IEnumerable<JsonNode> Channels() => state.Buffer.Configured
+    ? account["organizations"]!.AsArray().SelectMany(organization => organization!["channels"]!.AsArray()).OfType<JsonNode>() : [];
+JsonNode? Connected(string? id) => Channels().FirstOrDefault(channel => channel["id"]?.ToString() == id &&
+    channel["isDisconnected"]?.GetValue<bool>() != true && channel["isLocked"]?.GetValue<bool>() != true);
+object BufferAnswer() => new
+{
+    configured = state.Buffer.Configured,
+    last4 = state.Buffer.Last4,
+    verified_at = state.Buffer.VerifiedAt,
+    media_readiness = new { live_enabled = false, message = "Engine stand-in: publishing is a dry run, nothing is sent to Buffer" },
+    identity = state.Buffer.Configured ? new { organizations = account["organizations"] } : null,
+    channel_mapping = state.Buffer.ChannelMapping
+};
+IResult Verified()
+{
+    state.Buffer.VerifiedAt = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm");
+    Save();
+    return Results.Json(BufferAnswer());
+}
+IResult Approve(string pid, string clipId, string fingerprint, JsonObject review, string? publicationId)
+{
+    var approval = new Approval
+    {
+        Id = NewId(), Nonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), ProjectId = pid, ClipId = clipId,
+        Fingerprint = fingerprint, Review = review, ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(15), PublicationId = publicationId
+    };
+    state.Approvals.RemoveAll(a => a.ExpiresAt < DateTimeOffset.UtcNow);
+    state.Approvals.Add(approval);
+    Save();
+    return Results.Json(new { approval_id = approval.Id, approval_nonce = approval.Nonce, expires_at = approval.ExpiresAt.ToString("O"), review });
+}
 
 _ = Task.Run(async () =>
 {
@@ -247,6 +521,8 @@ bool Step()
     return true;
 }
 
+static double? Number(JsonNode? node) => node is JsonValue value && value.TryGetValue(out double number) ? number : null;
+
 static Clip Fingerprinted(Project project, Clip clip)
 {
     clip.Url = $"{project.Id}-{clip.Id}";
@@ -262,27 +538,26 @@ static Clip Fingerprinted(Project project, Clip clip)
 // The clip ranges that the output settings ask for over a video of the given length, in seconds.
 static IEnumerable<(double Start, double End)> Ranges(JsonObject output, double length)
 {
-    double Number(JsonNode? node, double fallback) => node?.GetValue<double>() ?? fallback;
     var ranges = new List<(double, double)>();
     switch (output["mode"]?.ToString())
     {
         case "full_video":
-            var step = Number(output["target_clip_duration_seconds"], 60);
+            var step = Number(output["target_clip_duration_seconds"]) ?? 60;
             if (step < 1) throw new InvalidOperationException("Clips must be at least one second long.");
             for (var start = 0.0; start < length; start += step) ranges.Add((start, Math.Min(start + step, length)));
             break;
         case "custom":
             foreach (var range in output["custom_ranges"]?.AsArray() ?? [])
             {
-                double start = Number(range?["start"], 0), end = Number(range?["end"], 0);
+                double start = Number(range?["start"]) ?? 0, end = Number(range?["end"]) ?? 0;
                 if (end > length)
                     throw new InvalidOperationException($"Custom clip {ranges.Count + 1} ends at {end:0.#} s, past the end of the {length:0.#} s video.");
                 ranges.Add((start, end));
             }
             break;
         default:
-            var count = (int)Number(output["highlight_count"], 3);
-            var duration = Number(output["duration_seconds"], 30);
+            var count = (int)(Number(output["highlight_count"]) ?? 3);
+            var duration = Number(output["duration_seconds"]) ?? 30;
             for (var index = 0; index < count; index++)
             {
                 var start = length * index / count;
