@@ -17,7 +17,6 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
 builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = long.MaxValue);
-builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var port = builder.Configuration["port"] ?? throw new ArgumentException("--port is required");
 var token = builder.Configuration["token"] ?? throw new ArgumentException("--token is required");
 var mode = builder.Configuration["mode"] == "cpu" ? "cpu" : "cuda";
@@ -40,7 +39,8 @@ app.Use(async (context, next) =>
 {
     var path = context.Request.Path.Value ?? "";
     var parts = path.Split('/');
-    var openPreview = HttpMethods.IsGet(context.Request.Method) && parts is ["", "api", "clips", var url, "preview"] && previews.Contains(url);
+    bool openPreview;
+    lock (gate) openPreview = HttpMethods.IsGet(context.Request.Method) && parts is ["", "api", "clips", var url, "preview"] && previews.Contains(url);
     if (path.StartsWith("/api/") && !openPreview && context.Request.Headers.Authorization != $"Bearer {token}")
     {
         context.Response.StatusCode = 401;
@@ -51,6 +51,8 @@ app.Use(async (context, next) =>
 });
 
 static IResult Fail(int status, string detail) => Results.Json(new { detail }, statusCode: status);
+// Serialised at once, under the caller's lock, so that the job worker cannot change state while it is written.
+static IResult Json(object value) => Results.Json(JsonSerializer.SerializeToNode(value, EngineState.Json));
 static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6));
 static object Answer(Project p) => new { p.Id, p.Title, p.Status, p.SourceType, p.Date, p.Transcript, p.Clips };
 void Save() => state.Save(stateFile);
@@ -76,7 +78,7 @@ IResult Queue(string title, string sourceType, string? media, JsonObject output)
         state.Jobs.Insert(0, new Job { Id = NewId(), ProjectId = project.Id, Title = title });
         Save();
     }
-    return Results.Json(Answer(project));
+    return Json(Answer(project));
 }
 
 app.MapGet("/api/health", () => new
@@ -110,7 +112,7 @@ app.MapPost("/api/settings/license/{action}", (string action, JsonObject body) =
     return Fail(403, "The licence service refused this request: licences cannot be checked on this machine.");
 });
 
-app.MapGet("/api/settings/general", () => { lock (gate) return Results.Json(General()); });
+app.MapGet("/api/settings/general", () => { lock (gate) return Json(General()); });
 app.MapPut("/api/settings/general", (JsonObject body) =>
 {
     var folder = body["data_dir"]?.ToString();
@@ -124,7 +126,7 @@ app.MapPut("/api/settings/general", (JsonObject body) =>
     {
         state.DataDir = folder;
         Save();
-        return Results.Json(General());
+        return Json(General());
     }
 });
 app.MapPut("/api/output", (JsonObject body) =>
@@ -135,7 +137,7 @@ app.MapPut("/api/output", (JsonObject body) =>
     {
         state.OutputFolder = Path.GetFullPath(folder);
         Save();
-        return Results.Json(General());
+        return Json(General());
     }
 });
 
@@ -157,10 +159,10 @@ app.MapPost("/api/projects/youtube", (JsonObject body) =>
         return Fail(400, "Paste a youtube.com or youtu.be link.");
     return Queue(link, "youtube", null, body["output"] as JsonObject ?? []);
 });
-app.MapGet("/api/projects", () => { lock (gate) return Results.Json(state.Projects.Select(Answer)); });
+app.MapGet("/api/projects", () => { lock (gate) return Json(state.Projects.Select(Answer)); });
 app.MapGet("/api/projects/{pid}", (string pid) =>
 {
-    lock (gate) return Find(pid) is { } project ? Results.Json(Answer(project)) : Fail(404, "No such project.");
+    lock (gate) return Find(pid) is { } project ? Json(Answer(project)) : Fail(404, "No such project.");
 });
 app.MapDelete("/api/projects/{pid}", (string pid) =>
 {
@@ -177,7 +179,7 @@ app.MapDelete("/api/projects/{pid}", (string pid) =>
     }
 });
 
-app.MapGet("/api/jobs", () => { lock (gate) return Results.Json(state.Jobs); });
+app.MapGet("/api/jobs", () => { lock (gate) return Json(state.Jobs); });
 app.MapPost("/api/jobs/{id}/{action}", (string id, string action) =>
 {
     lock (gate)
@@ -193,7 +195,7 @@ app.MapPost("/api/jobs/{id}/{action}", (string id, string action) =>
         else if (action is "cancel" or "retry") return Fail(409, $"A {job.Status} job cannot be {(action == "cancel" ? "cancelled" : "retried")}.");
         else return Fail(404, "No such job action.");
         Save();
-        return Results.Json(job);
+        return Json(job);
     }
 });
 
@@ -213,7 +215,7 @@ app.MapPut("/api/projects/{pid}/transcript", (string pid, JsonObject body) =>
         if (Find(pid) is not { } project) return Fail(404, "No such project.");
         project.Transcript.Words = words;
         Save();
-        return Results.Json(Answer(project));
+        return Json(Answer(project));
     }
 });
 app.MapPut("/api/projects/{pid}/clips/{cid}", (string pid, string cid, JsonObject body) =>
@@ -235,7 +237,7 @@ app.MapPut("/api/projects/{pid}/clips/{cid}", (string pid, string cid, JsonObjec
         clip.Hashtags = body["hashtags"]?.AsArray().Select(tag => tag?.ToString() ?? "").ToList() ?? [];
         Fingerprinted(project, clip);
         Save();
-        return Results.Json(clip);
+        return Json(clip);
     }
 });
 app.MapDelete("/api/projects/{pid}/clips/{cid}", (string pid, string cid) =>
@@ -254,7 +256,7 @@ app.MapPost("/api/clips/{url}/preview", (string url) =>
     {
         if (ClipAt(url) is not ({ }, { })) return Fail(404, "No such clip.");
         previews.Add(url);
-        return Results.Json(new { url });
+        return Json(new { url });
     }
 });
 app.MapGet("/api/clips/{url}/preview", (string url) =>
@@ -274,11 +276,11 @@ app.MapPost("/api/clips/{url}/export", (string url) =>
         var name = string.Concat($"{project.Title} - {clip.Title}.mp4".Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
         var path = Path.Combine(state.OutputFolder, name);
         File.Copy(media, path, true);
-        return Results.Json(new { path });
+        return Json(new { path });
     }
 });
 
-app.MapGet("/api/settings/buffer", () => { lock (gate) return Results.Json(BufferAnswer()); });
+app.MapGet("/api/settings/buffer", () => { lock (gate) return Json(BufferAnswer()); });
 app.MapPut("/api/settings/buffer", (JsonObject body) =>
 {
     var key = body["key"]?.ToString() ?? "";
@@ -315,14 +317,14 @@ app.MapPut("/api/settings/buffer/channels", (JsonObject body) =>
             state.Buffer.ChannelMapping[platform] = id;
         }
         Save();
-        return Results.Json(BufferAnswer());
+        return Json(BufferAnswer());
     }
 });
 
 app.MapGet("/api/projects/{pid}/publications", (string pid) =>
 {
     lock (gate)
-        return Find(pid) is null ? Fail(404, "No such project.") : Results.Json(state.Publications.Where(p => p.ProjectId == pid)
+        return Find(pid) is null ? Fail(404, "No such project.") : Json(state.Publications.Where(p => p.ProjectId == pid)
             .Select(p => new { p.Id, p.ClipId, p.Status, p.Attempts, p.UpdatedAt, p.Error }));
 });
 app.MapPost("/api/projects/{pid}/approvals", (string pid, JsonObject body) =>
@@ -397,7 +399,7 @@ app.MapPost("/api/projects/{pid}/publish", (string pid, JsonObject body) =>
         publication.Attempts++;
         publication.UpdatedAt = DateTimeOffset.UtcNow.ToString("O");
         Save();
-        return error == "" ? Results.Json(new { status = "dry_run", publication_id = publication.Id }) : Fail(409, error);
+        return error == "" ? Json(new { status = "dry_run", publication_id = publication.Id }) : Fail(409, error);
     }
 });
 app.MapPost("/api/projects/{pid}/publications/{id}/retry-approval", (string pid, string id) =>
@@ -447,7 +449,7 @@ IResult Verified()
 {
     state.Buffer.VerifiedAt = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm");
     Save();
-    return Results.Json(BufferAnswer());
+    return Json(BufferAnswer());
 }
 IResult Approve(string pid, string clipId, string fingerprint, JsonObject review, string? publicationId)
 {
@@ -459,7 +461,7 @@ IResult Approve(string pid, string clipId, string fingerprint, JsonObject review
     state.Approvals.RemoveAll(a => a.ExpiresAt < DateTimeOffset.UtcNow);
     state.Approvals.Add(approval);
     Save();
-    return Results.Json(new { approval_id = approval.Id, approval_nonce = approval.Nonce, expires_at = approval.ExpiresAt.ToString("O"), review });
+    return Json(new { approval_id = approval.Id, approval_nonce = approval.Nonce, expires_at = approval.ExpiresAt.ToString("O"), review });
 }
 
 _ = Task.Run(async () =>
