@@ -77,8 +77,8 @@ IResult Queue(string title, string sourceType, string? media, JsonObject output)
         state.Projects.Insert(0, project);
         state.Jobs.Insert(0, new Job { Id = NewId(), ProjectId = project.Id, Title = title });
         Save();
+        return Json(Answer(project));
     }
-    return Json(Answer(project));
 }
 
 app.MapGet("/api/health", () => new
