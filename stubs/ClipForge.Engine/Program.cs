@@ -309,13 +309,11 @@ app.MapPut("/api/settings/buffer/channels", (JsonObject body) =>
 {
     lock (gate)
     {
+        var mapping = services.Keys.ToDictionary(platform => platform, platform => body[platform]?.ToString() ?? "");
         foreach (var (platform, service) in services)
-        {
-            var id = body[platform]?.ToString() ?? "";
-            if (id != "" && Channels().All(channel => channel["id"]?.ToString() != id || channel["service"]?.ToString() != service))
-                return Fail(400, $"{id} is not a {service} channel of the Buffer account.");
-            state.Buffer.ChannelMapping[platform] = id;
-        }
+            if (mapping[platform] != "" && Channels().All(channel => channel["id"]?.ToString() != mapping[platform] || channel["service"]?.ToString() != service))
+                return Fail(400, $"{mapping[platform]} is not a {service} channel of the Buffer account.");
+        state.Buffer.ChannelMapping = mapping;
         Save();
         return Json(BufferAnswer());
     }

@@ -129,7 +129,7 @@ public class WindowJobTests
         await engine.JsonAsync(HttpMethod.Put, "/api/settings/buffer", new { key = BufferKey });
         var accounts = new Dictionary<string, string> { ["youtube_shorts"] = "yt-northlight", ["tiktok_business"] = "", ["instagram"] = "ig-northlight" };
         await engine.JsonAsync(HttpMethod.Put, "/api/settings/buffer/channels", accounts);
-        accounts["tiktok_business"] = "yt-northlight";
+        (accounts["youtube_shorts"], accounts["tiktok_business"]) = ("", "yt-northlight");
         await Assert.ThrowsAsync<InvalidOperationException>(() => engine.JsonAsync(HttpMethod.Put, "/api/settings/buffer/channels", accounts));
         var buffer = await engine.GetAsync("/api/settings/buffer");
         Assert.Equal("wxyz", buffer["last4"]!.ToString());
