@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         if (await Dialog("Edit transcript", editor, "Save transcript").ShowAsync() != ContentDialogResult.Primary) return;
         var edited = new List<object>();
         var previous = -1d;
-        foreach (var line in editor.Text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var line in editor.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
         {
             var fields = line.TrimEnd('\r').Split('\t', 3);
             if (fields.Length != 3 || !double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var start) || !double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var end) || !double.IsFinite(start) || !double.IsFinite(end) || start < previous || end <= start)
