@@ -55,6 +55,7 @@ public sealed class EngineClient : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         var deadline = DateTime.UtcNow.AddMinutes(1);
+        using var giveUp = new CancellationTokenSource(deadline - DateTime.UtcNow);
         while (true)
         {
             while (lines.TryDequeue(out var line)) progress(line);
@@ -70,10 +71,11 @@ public sealed class EngineClient : IDisposable
             }
             try
             {
-                using var health = await HttpClient.GetAsync("api/health");
+                using var health = await HttpClient.GetAsync("api/health", giveUp.Token);
                 if (health.IsSuccessStatusCode) break;
             }
             catch (HttpRequestException) { }
+            catch (OperationCanceledException) { }
             await Task.Delay(200);
         }
         process.OutputDataReceived -= collect;

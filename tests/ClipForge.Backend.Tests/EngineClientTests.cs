@@ -41,6 +41,38 @@ public class EngineClientTests
     }
 
     [Fact]
+    public async Task SilentEngineIsGivenUpAfterAMinuteAndEnded()
+    {
+        // An engine that takes the health request's connection but never answers it.
+        var folder = Directory.CreateTempSubdirectory("clipforge-silent-").FullName;
+        var started = Path.Combine(folder, "started");
+        var script = Path.Combine(folder, "engine");
+        File.WriteAllText(script, $"#!/bin/sh\necho \"$$ $2\" > '{started}.tmp'\nmv '{started}.tmp' '{started}'\nexec sleep 300\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("CLIPFORGE_ENGINE", script);
+        using var engine = new EngineClient();
+        var start = engine.StartAsync("cpu", _ => { });
+        while (!File.Exists(started)) await Task.Delay(50);
+        var fields = File.ReadAllText(started).Split(' ');
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, int.Parse(fields[1]));
+        listener.Start();
+        try
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => start);
+            Assert.Equal("The local engine did not answer within a minute.", error.Message);
+            Assert.False(engine.Connected);
+            for (var attempt = 0; ; attempt++)
+            {
+                try { System.Diagnostics.Process.GetProcessById(int.Parse(fields[0])); }
+                catch (ArgumentException) { break; }
+                Assert.True(attempt < 50, "The silent engine still runs.");
+                await Task.Delay(100);
+            }
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
     public async Task EngineRefusalReachesTheCallerAsItsDetail()
     {
         using var engine = await Engine.StartAsync();
