@@ -136,12 +136,12 @@ public sealed partial class MainWindow : Window
             != ContentDialogResult.Primary) return;
         var words = transcript?["words"] as JsonArray;
         object payload = words is not null
-            ? new { words = editor.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                .Select((word, index) => new { word, position = index })
-                .Zip(words.OfType<JsonObject>(), (value, original) => new {
+            ? new { words = editor.Text.Split([' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries)
+                .Select((word, index) => new { word, position = index, original = words.ElementAtOrDefault(index) })
+                .Select(value => new {
                     value.word,
-                    start = Number(original["start"], value.position),
-                    end = Number(original["end"], value.position + 0.5) }).ToArray() }
+                    start = Number(value.original?["start"], value.position),
+                    end = Number(value.original?["end"], value.position + 0.5) }).ToArray() }
             : new { text = editor.Text };
         project = await engine.JsonAsync(HttpMethod.Patch,
             $"/api/projects/{pid}/transcript", payload);
@@ -252,8 +252,7 @@ public sealed partial class MainWindow : Window
                 channels, caption, publishLater } } }, "Publish");
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         var selected = channels.Children.OfType<CheckBox>().Where(box => box.IsChecked == true)
-            .Select(box => (connected.Single(item => item.platform == box.Tag?.ToString()).service,
-                platform: box.Tag?.ToString()!)).ToArray();
+            .SelectMany(box => connected.Where(item => item.platform == box.Tag?.ToString())).ToArray();
         if (selected.Length == 0) throw new InvalidOperationException("Choose at least one connected channel.");
         if (!await ConfirmAsync("Confirm live publishing", "This will publish a copy to " +
             $"{selected.Length} connected channel{(selected.Length == 1 ? "" : "s")} through your external publishing provider. " +
