@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -54,7 +57,7 @@ public class EngineClientTests
         var start = engine.StartAsync("cpu", _ => { });
         while (!File.Exists(started)) await Task.Delay(50);
         var fields = File.ReadAllText(started).Split(' ');
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, int.Parse(fields[1]));
+        var listener = new TcpListener(IPAddress.Loopback, int.Parse(fields[1]));
         listener.Start();
         try
         {
@@ -63,7 +66,7 @@ public class EngineClientTests
             Assert.False(engine.Connected);
             for (var attempt = 0; ; attempt++)
             {
-                try { System.Diagnostics.Process.GetProcessById(int.Parse(fields[0])); }
+                try { Process.GetProcessById(int.Parse(fields[0])); }
                 catch (ArgumentException) { break; }
                 Assert.True(attempt < 50, "The silent engine still runs.");
                 await Task.Delay(100);
