@@ -15,8 +15,6 @@ using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using SystemPath = System.IO.Path;
-using TextFile = System.IO.File;
 
 namespace ClipForge;
 
@@ -42,13 +40,13 @@ public sealed partial class MainWindow : Window
         InitializeComponent();
         Title = "ClipForge";
         UpdateVersion.Text = $"ClipForge {AppVersion} · standalone Windows edition";
-        AppWindow.SetIcon(SystemPath.Combine(AppContext.BaseDirectory, "Assets", "ClipForge.ico"));
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "ClipForge.ico"));
         Navigation.SelectedItem = CreateNav;
-        preferences = SystemPath.Combine(engine.Home, "native-preferences.json");
+        preferences = Path.Combine(engine.Home, "native-preferences.json");
         try
         {
-            if (TextFile.Exists(preferences) &&
-                JsonNode.Parse(TextFile.ReadAllText(preferences))?["mode"]?.ToString() == "cpu")
+            if (File.Exists(preferences) &&
+                JsonNode.Parse(File.ReadAllText(preferences))?["mode"]?.ToString() == "cpu")
                 HardwareMode.SelectedIndex = 1;
         }
         catch (Exception caught) when (caught is IOException or JsonException)
