@@ -315,13 +315,13 @@ public sealed partial class MainWindow : Window
         if (HighlightSettings is null || FullVideoSettings is null || CustomSettings is null ||
             SegmentLength is null)
             return;
-        var highlights = ExportPreset.SelectedIndex is >= 1 and <= 2;
+        var fullVideo = ExportPreset.SelectedIndex is >= 1 and <= 2;
         var custom = ExportPreset.SelectedIndex == 3;
-        HighlightSettings.Visibility = highlights || custom ? Visibility.Collapsed : Visibility.Visible;
-        FullVideoSettings.Visibility = highlights ? Visibility.Visible : Visibility.Collapsed;
+        HighlightSettings.Visibility = fullVideo || custom ? Visibility.Collapsed : Visibility.Visible;
+        FullVideoSettings.Visibility = fullVideo ? Visibility.Visible : Visibility.Collapsed;
         CustomSettings.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
         if (custom && CustomRanges.Children.Count == 0) AddCustomRangeRow(0, 30);
-        if (highlights)
+        if (fullVideo)
         {
             var minute = ExportPreset.SelectedIndex == 1;
             SegmentLength.Header = minute ? "Clip length · minutes" : "Clip length · seconds";
