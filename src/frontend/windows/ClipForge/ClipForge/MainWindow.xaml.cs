@@ -20,16 +20,16 @@ namespace ClipForge;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task ApproveAsync(string cid, string pid)
+    private async Task ApproveAsync(string fingerprint, string pid)
     {
         var settings = await engine.GetAsync("/api/settings/buffer");
-        if (settings!["configured"]?.GetValue<bool>() != true) throw new InvalidOperationException("Connect Buffer in Settings before composing a submission.");
-        var duplicates = await engine.GetAsync($"/api/projects/{pid}/publications");
-        if (duplicates!.AsArray().Any(item => item?["status"]?.GetValue<string>() == "submission_uncertain")) throw new InvalidOperationException("An earlier submission has an uncertain outcome. Check Buffer and the submission history before continuing.");
+        if (settings["configured"]?.GetValue<bool>() != true) throw new InvalidOperationException("Connect Buffer in Settings before composing a submission.");
+        var publications = await engine.GetAsync($"/api/projects/{pid}/publications");
+        if (publications.AsArray().Any(item => item?["status"]?.GetValue<string>() == "submission_uncertain")) throw new InvalidOperationException("An earlier submission has an uncertain outcome. Check Buffer and the submission history before continuing.");
         var project = await engine.GetAsync($"/api/projects/{pid}");
-        var clip = project!["clips"]?.AsArray().FirstOrDefault(item => item?["content_fingerprint"]?.GetValue<string>() == cid) ?? throw new InvalidOperationException("Clip is no longer available.");
+        var clip = project["clips"]?.AsArray().FirstOrDefault(item => item?["content_fingerprint"]?.GetValue<string>() == fingerprint) ?? throw new InvalidOperationException("Clip is no longer available.");
         var channelPicker = new ComboBox { Header = "Discovered channel", HorizontalAlignment=HorizontalAlignment.Stretch };
-        foreach (var organ in settings["identity"]?["organizations"]?.AsArray() ?? new JsonArray()) foreach (var channel in organ?["channels"]?.AsArray() ?? new JsonArray()) if (channel != null && channel["isDisconnected"]?.GetValue<bool>() != true && channel["isLocked"]?.GetValue<bool>() != true && PlatformFor(Text(channel,"service")) is { } platform) { var display=$"{Text(organ,"name")} · {Text(channel,"name")} · {Text(channel,"service")}"; channelPicker.Items.Add(new ComboBoxItem { Content=display, Tag=new PublishChannel(platform,Text(channel,"id"),display)}); }
+        foreach (var organization in settings["identity"]?["organizations"]?.AsArray() ?? new JsonArray()) foreach (var channel in organization?["channels"]?.AsArray() ?? new JsonArray()) if (channel != null && channel["isDisconnected"]?.GetValue<bool>() != true && channel["isLocked"]?.GetValue<bool>() != true && PlatformFor(Text(channel,"service")) is { } platform) { var display=$"{Text(organization,"name")} · {Text(channel,"name")} · {Text(channel,"service")}"; channelPicker.Items.Add(new ComboBoxItem { Content=display, Tag=new PublishChannel(platform,Text(channel,"id"),display)}); }
         if (channelPicker.Items.Count==0) throw new InvalidOperationException("No connected publishing channel was discovered. Test Buffer in Settings.");
         channelPicker.SelectedIndex=0;
         var caption = new TextBox { Header="Caption", Text=string.Join("\n", new[]{clip["hook"]?.ToString(), clip["description"]?.ToString(), clip["caption"]?.ToString()}.Where(text=>!string.IsNullOrWhiteSpace(text))), MaxLength=2200, AcceptsReturn=true, MinHeight=88 };
@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
         var picked=(channelPicker.SelectedItem as ComboBoxItem)?.Tag as PublishChannel ?? throw new InvalidOperationException("Choose a publishing channel.");
         var mode=(schedule.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "immediate"; string? at=null;
         if (mode=="custom"){var local=new DateTime(date.Date.Year,date.Date.Month,date.Date.Day,time.Time.Hours,time.Time.Minutes,0,DateTimeKind.Local); if(local<=DateTime.Now) throw new InvalidOperationException("Choose a future schedule time."); at=new DateTimeOffset(local).ToUniversalTime().ToString("O",CultureInfo.InvariantCulture);}
-        var approval = await engine.JsonAsync(HttpMethod.Post,$"/api/projects/{pid}/approvals",new{fingerprint=cid,channels=new[]{picked.Platform},channel_ids=new Dictionary<string,string>{[picked.Platform]=picked.Id}, caption=caption.Text,hashtags=Tags(tags.Text),youtube_title=title.Text,youtube_privacy=(privacy.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "private",youtube_made_for_kids=kids.IsChecked==true,youtube_notify_subscribers=notify.IsChecked==true,schedule_mode=mode,scheduled_at=at});
+        var approval = await engine.JsonAsync(HttpMethod.Post,$"/api/projects/{pid}/approvals",new{fingerprint,channels=new[]{picked.Platform},channel_ids=new Dictionary<string,string>{[picked.Platform]=picked.Id}, caption=caption.Text,hashtags=Tags(tags.Text),youtube_title=title.Text,youtube_privacy=(privacy.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "private",youtube_made_for_kids=kids.IsChecked==true,youtube_notify_subscribers=notify.IsChecked==true,schedule_mode=mode,scheduled_at=at});
         await ReviewApprovalAsync(pid,approval);
     }
 }
