@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
 
     private ContentDialog Dialog(string title, object content, string action)
     {
-        var dialog = new ContentDialog
+        return new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
             Title = title,
@@ -106,7 +106,6 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close
         };
-        return dialog;
     }
 
     private async Task<bool> ConfirmAsync(string title, string description, string action) =>
